@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace AlleVex
+{
+    public partial class App : Application
+    {
+    }
+}
