@@ -41,8 +41,9 @@ namespace AlleVex
         }
 
         private WebClient wc = new WebClient();
-        private string Downloadinfo = "https://updates.example/bootstrapper/download-info.txt";
-        private string BuildVersion = "https://updates.example/bootstrapper/build.txt";
+        private static string UpdateServer = System.Configuration.ConfigurationManager.AppSettings["UpdateServer"];
+        private string Downloadinfo = UpdateServer + "download-info.txt";
+        private string BuildVersion = UpdateServer + "build.txt";
         private bool updates = true;
         private async void lol()
         {
@@ -164,7 +165,7 @@ namespace AlleVex
                                 print("Scanning Server", 100);
                                 await Task.Delay(150);
                                 print("Updating Bootstrapper", 0);
-                                var last = wc.DownloadString("https://updates.example/bootstrapper/update-info.txt");
+                                var last = wc.DownloadString(UpdateServer + "update-info.txt");
                                 await Task.Delay(150);
                                 print("Updating Bootstrapper", 25);
                                 if (!Directory.Exists("Updated Bootstrapper"))
