@@ -97,15 +97,20 @@ namespace AlleVex
             shel = 1;
             # region progress
             wc.DownloadStringCompleted += async (s, f) => {
+                if (f.Error != null)
+                {
+                    print("Critical Error", 100);
+                    return;
+                }
                 if (shel == 1)
                 {
                     shel = 2;
-                    Downloadinfo = f.Result;
+                    Downloadinfo = f.Result.Replace("\r", "");
                     wc.DownloadStringAsync(new Uri(BuildVersion));
                 }
                 else
                 {
-                    BuildVersion = f.Result;
+                    BuildVersion = f.Result.Trim();
                     await Task.Delay(250);
                     print("Scanning Server", 0);
                     if (Downloadinfo == "")
@@ -165,17 +170,25 @@ namespace AlleVex
                                 print("Scanning Server", 100);
                                 await Task.Delay(150);
                                 print("Updating Bootstrapper", 0);
-                                var last = wc.DownloadString(UpdateServer + "update-info.txt");
-                                await Task.Delay(150);
-                                print("Updating Bootstrapper", 25);
-                                if (!Directory.Exists("Updated Bootstrapper"))
+                                try
                                 {
-                                    Directory.CreateDirectory("Updated Bootstrapper\\");
-                                }
-                                await Task.Delay(150);
-                                print("Updating Bootstrapper", 50);
+                                    var last = wc.DownloadString(UpdateServer + "update-info.txt").Trim();
+                                    await Task.Delay(150);
+                                    print("Updating Bootstrapper", 25);
+                                    if (!Directory.Exists("Updated Bootstrapper"))
+                                    {
+                                        Directory.CreateDirectory("Updated Bootstrapper\\");
+                                    }
+                                    await Task.Delay(150);
+                                    print("Updating Bootstrapper", 50);
 
-                                wc.DownloadFile(last, "Updated Bootstrapper\\" + last.Split('/').Last());
+                                    wc.DownloadFile(last, "Updated Bootstrapper\\" + last.Split('/').Last());
+                                }
+                                catch (WebException)
+                                {
+                                    print("Critical Error", 100);
+                                    return;
+                                }
                                 await Task.Delay(150);
                                 print("Updating Bootstrapper", 100);
                                 await Task.Delay(1500);
@@ -233,6 +246,7 @@ namespace AlleVex
                             print("Downloading Files", 0);
                             int files = 0;
                             int completed = 0;
+                            bool failed = false;
                             var actions = Downloadinfo.Split('\n');
                             foreach (var action in actions)
                             {
@@ -247,8 +261,17 @@ namespace AlleVex
                                     client.DownloadFileCompleted += async (d, x) =>
                                     {
                                         completed++;
+                                        if (x.Error != null || x.Cancelled)
+                                        {
+                                            failed = true;
+                                        }
                                         if (completed == files)
                                         {
+                                            if (failed)
+                                            {
+                                                print("Critical Error", 100);
+                                                return;
+                                            }
                                             print("Extracting Remaining", 0);
                                             var files2 = Directory.GetFiles("Garvibex\\");
                                             foreach (var file in files2)
