@@ -15,7 +15,7 @@ namespace AlleVex
         public MainWindow()
         {
             InitializeComponent();
-            lol();
+            start();
         }
 
         void print(string text, int percent)
@@ -45,7 +45,7 @@ namespace AlleVex
         private string Downloadinfo = UpdateServer + "download-info.txt";
         private string BuildVersion = UpdateServer + "build.txt";
         private bool updates = true;
-        private async void lol()
+        private async void start()
         {
             var shel = 0;
             var oAnim2 = new DoubleAnimation()
