@@ -47,7 +47,7 @@ namespace AlleVex
         private bool updates = true;
         private async void start()
         {
-            var shel = 0;
+            var stage = 0;
             var oAnim2 = new DoubleAnimation()
             {
                 To = 1,
@@ -94,7 +94,7 @@ namespace AlleVex
             print("Initializing Bootstrapper", 100);
             await Task.Delay(140);
             print("Downloading Server", 0);
-            shel = 1;
+            stage = 1;
             # region progress
             wc.DownloadStringCompleted += async (s, f) => {
                 if (f.Error != null)
@@ -102,9 +102,9 @@ namespace AlleVex
                     print("Critical Error", 100);
                     return;
                 }
-                if (shel == 1)
+                if (stage == 1)
                 {
-                    shel = 2;
+                    stage = 2;
                     Downloadinfo = f.Result.Replace("\r", "");
                     wc.DownloadStringAsync(new Uri(BuildVersion));
                 }
@@ -353,7 +353,7 @@ namespace AlleVex
                 }
             };
             wc.DownloadProgressChanged += async (s, f) => {
-                if (shel == 1)
+                if (stage == 1)
                 {
                     print("Downloading Server", f.ProgressPercentage / 2);
                 }
